@@ -5,11 +5,11 @@ using ElteVo.Core.Models;
 namespace ElteVo.Core.Services
 {
     /// <summary>
-    /// Pause and resume move between Recording and Paused; Idle means no recording.
+    /// Pause and resume move between Recording and Paused; Stopped means no recording.
     /// </summary>
     public enum RecordingState
     {
-        Idle,
+        Stopped,
         Recording,
         Paused
     }

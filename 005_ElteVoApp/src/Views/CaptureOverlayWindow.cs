@@ -279,7 +279,7 @@ namespace ElteVo.App.Views
                         OverlayDrawingCanvas.Width = _selectionRect.Width;
                         OverlayDrawingCanvas.Height = _selectionRect.Height;
                         OverlayDrawingCanvas.Visibility = Visibility.Visible;
-                        OverlayDrawingCanvas.ActiveTool = AnnotationType.Freehand;
+                        OverlayDrawingCanvas.ActiveTool = AnnotationType.Pen;
                     }
 
                     SideToolPanel.Visibility = Visibility.Visible;
@@ -312,7 +312,7 @@ namespace ElteVo.App.Views
                     OverlayDrawingCanvas.Width = _selectionRect.Width;
                     OverlayDrawingCanvas.Height = _selectionRect.Height;
                     OverlayDrawingCanvas.Visibility = Visibility.Visible;
-                    OverlayDrawingCanvas.ActiveTool = AnnotationType.Freehand;
+                    OverlayDrawingCanvas.ActiveTool = AnnotationType.Pen;
                 }
 
                 SideToolPanel.Visibility = Visibility.Visible;

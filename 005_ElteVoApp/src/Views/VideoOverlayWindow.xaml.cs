@@ -1,6 +1,5 @@
 using ElteVo.Core;
 using ElteVo.Capture;
-using ElteVo.Editor.Services;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -72,7 +72,7 @@ namespace ElteVo.App.Services
 
             if (errors.Count > 0)
             {
-                MessageBox.Show("Bazı kısayol tuşları kaydedilemedi:\n\n" + string.Join("\n", errors), "WeeShot", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("Bazı kısayol tuşları kaydedilemedi:\n\n" + string.Join("\n", errors), "Uyarı", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 

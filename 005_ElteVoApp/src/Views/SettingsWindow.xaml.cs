@@ -223,12 +223,14 @@ public partial class SettingsWindow : Window
         // focus out of it.
         e.Handled = true;
         var textBox = (TextBox)sender;
+        // While Alt is held, WPF reports Key.System and puts the real key in SystemKey.
+        var key = e.Key == WpfHotkey.System ? e.SystemKey : e.Key;
 
         // Modifier tuşlarını tek başına basıldığında yakalama
-        if (e.Key == WpfHotkey.LeftCtrl || e.Key == WpfHotkey.RightCtrl ||
-            e.Key == WpfHotkey.LeftAlt || e.Key == WpfHotkey.RightAlt ||
-            e.Key == WpfHotkey.LeftShift || e.Key == WpfHotkey.RightShift ||
-            e.Key == WpfHotkey.LWin || e.Key == WpfHotkey.RWin)
+        if (key == WpfHotkey.LeftCtrl || key == WpfHotkey.RightCtrl ||
+            key == WpfHotkey.LeftAlt || key == WpfHotkey.RightAlt ||
+            key == WpfHotkey.LeftShift || key == WpfHotkey.RightShift ||
+            key == WpfHotkey.LWin || key == WpfHotkey.RWin)
         {
             // A lone modifier press returns early and keeps the previous hotkey, so the user can
             // hold modifiers before pressing the main key.
@@ -237,7 +239,7 @@ public partial class SettingsWindow : Window
 
         // The WPF Key is converted to a Win32 virtual-key code before it is stored in
         // HotkeyConfig.
-        var virtKey = System.Windows.Input.KeyInterop.VirtualKeyFromKey(e.Key);
+        var virtKey = System.Windows.Input.KeyInterop.VirtualKeyFromKey(key);
         // The bits follow the Win32 hotkey modifier flags: Alt 1, Ctrl 2, Shift 4, Win 8. For
         // example, Ctrl+Shift gives 2 | 4 = 6.
         int modifiers = 0;

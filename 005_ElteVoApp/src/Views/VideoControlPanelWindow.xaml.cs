@@ -200,6 +200,8 @@ namespace ElteVo.App.Views
         {
             base.OnClosed(e);
             CloseBorderWindow();
+            // Every way of closing, Cancel included, detaches the panel from the app-wide recorder.
+            UnsubscribeEvents();
         }
 
         private void UnsubscribeEvents()

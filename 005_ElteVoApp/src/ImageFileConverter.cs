@@ -12,17 +12,19 @@ namespace ElteVo.App
     /// </summary>
     public class ImageFileConverter : IValueConverter
     {
-        public static BitmapImage Load(string path)
+        public static BitmapSource LoadBitmapWithoutLocking(string path)
         {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
+            var src = new BitmapImage();
+            src.BeginInit();
+            // OnLoad reads the whole file during EndInit, so the file is not held open afterwards;
+            // Freeze makes the bitmap immutable.
+            src.CacheOption = BitmapCacheOption.OnLoad;
             // The file can change under the same path, e.g. after a crop, so no cached copy is used.
-            image.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-            image.UriSource = new Uri(path);
-            image.EndInit();
-            image.Freeze();
-            return image;
+            src.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+            src.UriSource = new Uri(path);
+            src.EndInit();
+            src.Freeze();
+            return src;
         }
 
         public object? Convert(object value, Type targetType, object parameter, CultureInfo culture)
@@ -30,7 +32,7 @@ namespace ElteVo.App
             // A missing or unreadable file shows no image.
             try
             {
-                return value is string path && File.Exists(path) ? Load(path) : null;
+                return value is string path && File.Exists(path) ? LoadBitmapWithoutLocking(path) : null;
             }
             catch (Exception)
             {

@@ -59,7 +59,7 @@ public partial class ScreenshotWindow : Window
             {
                 // Cropping later replaces this bitmap; it stays the unrotated, unscaled source for
                 // all pixel math.
-                _originalImage = LoadBitmapWithoutLocking(path);
+                _originalImage = ImageFileConverter.LoadBitmapWithoutLocking(path);
 
                 EditorCanvas.Initialize(_originalImage);
                 // Handlers are attached after Initialize, so they cannot receive anything raised
@@ -187,19 +187,6 @@ public partial class ScreenshotWindow : Window
         {
             SetZoom(1.0);
         }
-    }
-
-    private BitmapSource LoadBitmapWithoutLocking(string path)
-    {
-        var src = new BitmapImage();
-        src.BeginInit();
-        // OnLoad reads the whole file during EndInit, so the file is not held open afterwards;
-        // Freeze makes the bitmap immutable.
-        src.CacheOption = BitmapCacheOption.OnLoad;
-        src.UriSource = new Uri(path);
-        src.EndInit();
-        src.Freeze();
-        return src;
     }
 
     private void OnCanvasHasChangesChanged()

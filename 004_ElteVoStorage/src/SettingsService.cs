@@ -94,9 +94,10 @@ public class SettingsService : ISettingsService
                     }
                     catch { }
 
+                    // A failed write-back keeps the loaded settings; the next save writes them.
                     if (modified)
                     {
-                        SaveSettings();
+                        try { SaveSettings(); } catch { }
                     }
 
                     // Returns early so a successfully loaded file is not overwritten by the
@@ -124,7 +125,12 @@ public class SettingsService : ISettingsService
         }
         catch { }
 
-        SaveSettings();
+        // An existing file that could not be read is kept, so the stored settings are not lost
+        // to the defaults.
+        if (!File.Exists(_settingsFilePath))
+        {
+            try { SaveSettings(); } catch { }
+        }
     }
 
     public void SaveSettings()
@@ -134,11 +140,13 @@ public class SettingsService : ISettingsService
             var options = new JsonSerializerOptions { WriteIndented = true };
             string json = JsonSerializer.Serialize(_currentSettings, options);
             // Writes in place with no temporary file; a crash mid-write can leave a truncated
-            // settings.json, which LoadSettings then resets to defaults.
+            // settings.json, which LoadSettings then keeps while it runs on the defaults.
             File.WriteAllText(_settingsFilePath, json);
         }
         catch (Exception)
         {
+            // A failed write reaches the caller, so nobody takes the settings as stored.
+            throw;
         }
     }
 

@@ -95,14 +95,15 @@ public class SettingsServiceTests : IDisposable
     }
 
     [Fact]
-    public void LoadSettings_WithCorruptFile_FallsBackToDefaults()
+    public void LoadSettings_WithCorruptFile_FallsBackToDefaults_AndKeepsTheFile()
     {
-        WriteSettingsFile("{ \"JpgQuality\": 55, ");
+        const string corrupt = "{ \"JpgQuality\": 55, ";
+        WriteSettingsFile(corrupt);
 
         var settings = new SettingsService().CurrentSettings;
 
         Assert.Equal(90, settings.JpgQuality);
-        Assert.Equal(90, ReadSettingsFile().JpgQuality);
+        Assert.Equal(corrupt, File.ReadAllText(SettingsFile));
     }
 
     [Fact]

@@ -193,7 +193,8 @@ namespace ElteVo.Recording
                 _timer = null;
                 _recorder.Stop();
                 // Unlike StopRecording, this sets Stopped at once, so a new start may begin before
-                // the cancelled recorder's completion event arrives.
+                // the cancelled recorder's completion event arrives; that late event then only
+                // releases the cancelled recorder.
                 State = RecordingState.Stopped;
             }
             catch (Exception ex)
@@ -252,15 +253,18 @@ namespace ElteVo.Recording
         private void Recorder_OnRecordingComplete(object? sender, RecordingCompleteEventArgs e)
         {
             string? path = e.FilePath;
+            // A cancelled recorder may complete after a new recording has started; only the
+            // sender is then released, and the new recorder and the state are left alone.
+            var recToDispose = sender as Recorder ?? _recorder;
+            bool isCurrent = recToDispose == _recorder;
             
             // The handler is detached and the field cleared before disposal, so later events from
             // this recorder are not handled.
-            if (_recorder != null)
+            if (recToDispose != null)
             {
-                var recToDispose = _recorder;
                 recToDispose.OnRecordingComplete -= Recorder_OnRecordingComplete;
                 recToDispose.OnRecordingFailed -= Recorder_OnRecordingFailed;
-                _recorder = null;
+                if (isCurrent) _recorder = null;
 
                 // Dispose runs on a pool thread and its exceptions are swallowed, so failures
                 // there are never reported.
@@ -268,6 +272,11 @@ namespace ElteVo.Recording
                 {
                     try { recToDispose.Dispose(); } catch { }
                 });
+            }
+            if (!isCurrent)
+            {
+                try { File.Delete(path!); } catch { }
+                return;
             }
             State = RecordingState.Stopped;
 
@@ -284,12 +293,13 @@ namespace ElteVo.Recording
 
         private void Recorder_OnRecordingFailed(object? sender, RecordingFailedEventArgs e)
         {
-            if (_recorder != null)
+            var recToDispose = sender as Recorder ?? _recorder;
+            bool isCurrent = recToDispose == _recorder;
+            if (recToDispose != null)
             {
-                var recToDispose = _recorder;
                 recToDispose.OnRecordingComplete -= Recorder_OnRecordingComplete;
                 recToDispose.OnRecordingFailed -= Recorder_OnRecordingFailed;
-                _recorder = null;
+                if (isCurrent) _recorder = null;
 
                 // Offload blocking dispose to a background thread to prevent UI freezing
                 System.Threading.Tasks.Task.Run(() =>
@@ -297,6 +307,8 @@ namespace ElteVo.Recording
                     try { recToDispose.Dispose(); } catch { }
                 });
             }
+            // A cancelled recorder that fails late does not end the recording that replaced it.
+            if (!isCurrent) return;
             // The timer is stopped here as well because a failure can arrive without StopRecording
             // or CancelRecording having run.
             _timer?.Stop();

@@ -205,7 +205,7 @@ namespace ElteVo.App.Views
                 SideBtnCopy.ToolTip = "✓ Kopyalandı!";
 
                 // Copy and save share one timer. Stopping the old one keeps its pending Tick from
-                // hiding the new message early.
+                // hiding the new message early, so each Tick restores both buttons' tooltips.
                 _copyStatusTimer?.Stop();
                 _copyStatusTimer = new DispatcherTimer
                 {
@@ -216,6 +216,8 @@ namespace ElteVo.App.Views
                     CopyStatusText.Visibility = Visibility.Collapsed;
                     BtnCopy.ToolTip = "Panoya Kopyala (Ctrl+C)";
                     SideBtnCopy.ToolTip = "Panoya Kopyala (Ctrl+C)";
+                    BtnSave.ToolTip = "Farklı Kaydet (Ctrl+S)";
+                    SideBtnSave.ToolTip = "Farklı Kaydet (Ctrl+S)";
                     // A DispatcherTimer repeats until stopped, so the handler stops it after the
                     // first Tick.
                     _copyStatusTimer.Stop();
@@ -292,6 +294,8 @@ namespace ElteVo.App.Views
                         CopyStatusText.Visibility = Visibility.Collapsed;
                         BtnSave.ToolTip = "Farklı Kaydet (Ctrl+S)";
                         SideBtnSave.ToolTip = "Farklı Kaydet (Ctrl+S)";
+                        BtnCopy.ToolTip = "Panoya Kopyala (Ctrl+C)";
+                        SideBtnCopy.ToolTip = "Panoya Kopyala (Ctrl+C)";
                         _copyStatusTimer.Stop();
                     };
                     _copyStatusTimer.Start();

@@ -64,7 +64,7 @@ public partial class ScreenshotWindow : Window
                 EditorCanvas.Initialize(_originalImage);
                 // Handlers are attached after Initialize, so they cannot receive anything raised
                 // during that call.
-                EditorCanvas.HasChangesChanged += OnCanvasHasChangesChanged;
+                EditorCanvas.HasChangesChanged += OnCanvasEdited;
                 EditorCanvas.ImageCropped += OnCanvasImageCropped;
 
                 if (_session.Annotations != null && _session.Annotations.Count > 0)
@@ -189,6 +189,13 @@ public partial class ScreenshotWindow : Window
         }
     }
 
+    private void OnCanvasEdited()
+    {
+        // An edit after a save leaves the saved file behind, so the capture is unsaved again.
+        _session.IsSaved = false;
+        OnCanvasHasChangesChanged();
+    }
+
     private void OnCanvasHasChangesChanged()
     {
         // Every canvas change is written to the session metadata at once, so annotations persist
@@ -267,6 +274,7 @@ public partial class ScreenshotWindow : Window
             _session.Height = _originalImage.PixelHeight;
             _session.Annotations = annotations;
             _session.IsModified = true;
+            _session.IsSaved = false;
             _sessionService.SaveSessionMetadata(_session);
             OnCanvasHasChangesChanged();
 
@@ -476,7 +484,8 @@ public partial class ScreenshotWindow : Window
 
     private void BtnSave_Click(object sender, RoutedEventArgs e)
     {
-        if (_session.IsSaved && !string.IsNullOrEmpty(_session.SavedFilePath))
+        // A capture saved once is saved again to the same file, even after later edits.
+        if (!string.IsNullOrEmpty(_session.SavedFilePath))
         {
             // The format comes from the saved file's extension, e.g. ".png" becomes "PNG".
             SaveToPath(_session.SavedFilePath, System.IO.Path.GetExtension(_session.SavedFilePath).Replace(".", "").ToUpper());

@@ -148,6 +148,7 @@ namespace ElteVo.App.Views
                     MediaPlayer.Pause();
                     _isPlaying = false;
                     BtnPlayPause.Content = "▶️ Oynat";
+                    BtnPlayOverlay.Visibility = Visibility.Visible;
 
                     // The true argument overwrites an existing target; the save dialog asks for
                     // confirmation first by default.

@@ -76,7 +76,7 @@ namespace ElteVo.App
             // Named Pipe Server başlatma
             StartPipeServer();
 
-            // 1. Initialize ServiceProvider
+            // Initialize ServiceProvider
             _serviceProvider = new SimpleServiceProvider();
 
             // Ensure default directories exist
@@ -94,7 +94,7 @@ namespace ElteVo.App
             }
             catch { }
 
-            // 2. Instantiate core services
+            // Instantiate core services
             var settingsService = new SettingsService();
             var sessionService = new SessionService();
             var fileStorageService = new FileStorageService();
@@ -135,7 +135,7 @@ namespace ElteVo.App
             var hotkeyService = new HotkeyService();
             var windowManagerService = new WindowManagerService();
 
-            // 3. Register services
+            // Register services
             _serviceProvider.Register<ISettingsService>(settingsService);
             _serviceProvider.Register<ISessionService>(sessionService);
             _serviceProvider.Register<IFileStorageService>(fileStorageService);
@@ -145,7 +145,7 @@ namespace ElteVo.App
             _serviceProvider.Register<IHotkeyService>(hotkeyService);
             _serviceProvider.Register<IWindowManagerService>(windowManagerService);
 
-            // 4. Initialize AppCoordinator (manages hotkeys, capture, recording, clipboard, overlay mode)
+            // Initialize AppCoordinator (manages hotkeys, capture, recording, clipboard, overlay mode)
             _coordinator = new AppCoordinator(
                 captureService,
                 sessionService,
@@ -163,7 +163,7 @@ namespace ElteVo.App
             // Set Factory in WindowManagerService to resolve circular dependency
             windowManagerService.ScreenshotWindowFactory = session => new ScreenshotWindow(_coordinator, session);
 
-            // 5. Check if started on windows startup
+            // Check if started on windows startup
             bool isStartup = false;
             foreach (var arg in e.Args)
             {

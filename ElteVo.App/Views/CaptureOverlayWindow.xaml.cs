@@ -102,13 +102,13 @@ namespace ElteVo.App.Views
 
             System.Windows.Point startPt = e.GetPosition(SelectionCanvas);
 
-            // 1. Eğer çizim aracını (DrawingCanvas) kullanıyorsak ve fare mevcut seçim alanının içindeyse (dışarı taşmıyorsa), çizim yapmasına izin ver
+            // Eğer çizim aracını (DrawingCanvas) kullanıyorsak ve fare mevcut seçim alanının içindeyse (dışarı taşmıyorsa), çizim yapmasına izin ver
             if (OverlayDrawingCanvas.Visibility == Visibility.Visible && _selectionRect.Contains(startPt))
             {
                 return; // AnnotationCanvas olayı devralacak
             }
 
-            // - Eğer farenin altında araç paneli (SideToolPanel) varsa VEYA alt aksiyon paneli varsa koordinat anlaması yapma
+            // Eğer farenin altında araç paneli (SideToolPanel) varsa VEYA alt aksiyon paneli varsa koordinat anlaması yapma
             if (IsPointInsideElement(SideToolPanel, startPt) || IsPointInsideElement(BottomActionPanel, startPt))
             {
                 return;
@@ -643,8 +643,8 @@ namespace ElteVo.App.Views
             // the reported DPI, so crop coordinates always match the bitmap on screen. Example: a
             // 2880-pixel bitmap in a 1920-DIP window gives 1.5, so a selection at X=100, width 200
             // crops 300 pixels starting at pixel 150.
-            double scaleX = (double)_fullScreenBmp.PixelWidth / Math.Max(1, Width);
-            double scaleY = (double)_fullScreenBmp.PixelHeight / Math.Max(1, Height);
+            double scaleX = _fullScreenBmp.PixelWidth / Math.Max(1, Width);
+            double scaleY = _fullScreenBmp.PixelHeight / Math.Max(1, Height);
 
             int cropX = (int)Math.Round(_selectionRect.X * scaleX);
             int cropY = (int)Math.Round(_selectionRect.Y * scaleY);

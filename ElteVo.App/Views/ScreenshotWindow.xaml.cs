@@ -323,8 +323,7 @@ public partial class ScreenshotWindow : Window
 
             EditorCanvas.CurrentEmoji = emojiChar;
 
-            var eTb = new Emoji.Wpf.TextBlock { Text = emojiChar, FontSize = 16 };
-            BtnEmoji.Content = eTb;
+            BtnEmoji.Content = new Emoji.Wpf.TextBlock { Text = emojiChar, FontSize = 16 };
 
             EmojiPopup.IsOpen = false;
         }
@@ -419,8 +418,6 @@ public partial class ScreenshotWindow : Window
         // Cycles 0, 90, 180, 270. Only the view is rotated; the image and annotations keep their
         // pixel coordinates.
         _rotationAngle = (_rotationAngle + 90) % 360;
-        var rotation = new RotateTransform(_rotationAngle);
-        var rotatedBmp = new TransformedBitmap(_originalImage, rotation);
 
         // Rotation comes before the shared CanvasScale, so zoom changes still apply to the rotated
         // view.

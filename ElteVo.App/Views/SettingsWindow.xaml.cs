@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using WpfHotkey = System.Windows.Input.Key;
+using WpfKey = System.Windows.Input.Key;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using TextBox = System.Windows.Controls.TextBox;
 using WinForms = System.Windows.Forms;
@@ -224,13 +224,13 @@ public partial class SettingsWindow : Window
         e.Handled = true;
         var textBox = (TextBox)sender;
         // While Alt is held, WPF reports Key.System and puts the real key in SystemKey.
-        var key = e.Key == WpfHotkey.System ? e.SystemKey : e.Key;
+        var key = e.Key == WpfKey.System ? e.SystemKey : e.Key;
 
         // Modifier tuşlarını tek başına basıldığında yakalama
-        if (key == WpfHotkey.LeftCtrl || key == WpfHotkey.RightCtrl ||
-            key == WpfHotkey.LeftAlt || key == WpfHotkey.RightAlt ||
-            key == WpfHotkey.LeftShift || key == WpfHotkey.RightShift ||
-            key == WpfHotkey.LWin || key == WpfHotkey.RWin)
+        if (key == WpfKey.LeftCtrl || key == WpfKey.RightCtrl ||
+            key == WpfKey.LeftAlt || key == WpfKey.RightAlt ||
+            key == WpfKey.LeftShift || key == WpfKey.RightShift ||
+            key == WpfKey.LWin || key == WpfKey.RWin)
         {
             // A lone modifier press returns early and keeps the previous hotkey, so the user can
             // hold modifiers before pressing the main key.
@@ -244,19 +244,19 @@ public partial class SettingsWindow : Window
         // example, Ctrl+Shift gives 2 | 4 = 6.
         int modifiers = 0;
 
-        if (System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.RightCtrl))
+        if (System.Windows.Input.Keyboard.IsKeyDown(WpfKey.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(WpfKey.RightCtrl))
         {
             modifiers |= 2;
         }
-        if (System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.LeftAlt) || System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.RightAlt))
+        if (System.Windows.Input.Keyboard.IsKeyDown(WpfKey.LeftAlt) || System.Windows.Input.Keyboard.IsKeyDown(WpfKey.RightAlt))
         {
             modifiers |= 1;
         }
-        if (System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.LeftShift) || System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.RightShift))
+        if (System.Windows.Input.Keyboard.IsKeyDown(WpfKey.LeftShift) || System.Windows.Input.Keyboard.IsKeyDown(WpfKey.RightShift))
         {
             modifiers |= 4;
         }
-        if (System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.LWin) || System.Windows.Input.Keyboard.IsKeyDown(WpfHotkey.RWin))
+        if (System.Windows.Input.Keyboard.IsKeyDown(WpfKey.LWin) || System.Windows.Input.Keyboard.IsKeyDown(WpfKey.RWin))
         {
             modifiers |= 8;
         }

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using SystemWinForms = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 
 namespace ElteVo.App.Views
 {
@@ -17,11 +17,11 @@ namespace ElteVo.App.Views
         private bool _isDragging;
         private Rect _selectionRect;
         private BitmapSource? _fullScreenBmp;
-        private readonly SystemWinForms.Screen _screen;
+        private readonly WinForms.Screen _screen;
 
         public bool WasMainWindowVisible { get; set; }
 
-        public VideoOverlayWindow(AppCoordinator coordinator, SystemWinForms.Screen screen, BitmapSource? screenBmp)
+        public VideoOverlayWindow(AppCoordinator coordinator, WinForms.Screen screen, BitmapSource? screenBmp)
         {
             InitializeComponent();
             _coordinator = coordinator;
